@@ -62,9 +62,9 @@ public class SchoolController : Controller
                 schoolEntry.Teacher = new List<Teacher>();
                 dict.Add(schoolEntry.Id, schoolEntry);
             }
-            // On the LEFT JOIN a school with no teachers may map its teacher side to null, and
-            // that null is still added to the list.
-            schoolEntry.Teacher.Add(teacher);
+            // On the LEFT JOIN a school with no teachers maps its teacher side to null, which is
+            // left out so that such a school lists none.
+            if (teacher != null) schoolEntry.Teacher.Add(teacher);
             return schoolEntry;
             }, splitOn: "Id").Distinct().ToList();
 
