@@ -24,7 +24,7 @@ public class Server
     public Server(string file, int port, params string[] scripts)
     {
         bool isNew = !File.Exists(file);
-        connectionString = new SqliteConnectionStringBuilder { DataSource = file }.ToString();
+        connectionString = new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString();
         using (var session = new Session(Open()))
         {
             session.Execute("CREATE TABLE IF NOT EXISTS StandInObjects (Kind TEXT, Name TEXT COLLATE NOCASE, Definition TEXT, PRIMARY KEY (Kind, Name))");
@@ -244,8 +244,12 @@ class Session(SqliteConnection db) : IDisposable
         try
         {
             // Parameters are bound without regard to case; a table-valued one is read as its table.
-            sql = Regex.Replace(sql, @"'(?:[^']|'')*'|@(\w+)", m => !m.Groups[1].Success ? m.Value
-                : args.GetValueOrDefault(m.Groups[1].Value.ToLowerInvariant()) is Table ? $"[@{m.Groups[1].Value.ToLowerInvariant()}]" : "@" + m.Groups[1].Value.ToLowerInvariant());
+            sql = Regex.Replace(sql, @"'(?:[^']|'')*'|@(\w+)", m =>
+            {
+                if (!m.Groups[1].Success) return m.Value; // a string literal stays as it is
+                string name = m.Groups[1].Value.ToLowerInvariant();
+                return args.GetValueOrDefault(name) is Table ? $"[@{name}]" : "@" + name;
+            });
             using var command = Command(Translate(sql));
             foreach (var (name, value) in args)
                 if (value is not Table) command.Parameters.AddWithValue("@" + name, value ?? DBNull.Value);
