@@ -196,7 +196,7 @@ namespace DapperStart.Controllers
             using (SqlConnection connection = new SqlConnection(myCS))
             {
                 // COUNT(*) on an empty table gives 0, so the int conversion never meets null.
-                int add = connection.ExecuteScalar<int>(sql);
+                int count = connection.ExecuteScalar<int>(sql);
             }
             return RedirectToAction("Index", "Home");
         }
@@ -224,7 +224,7 @@ namespace DapperStart.Controllers
             {
                 // Awaiting keeps the request thread free while the insert runs; the connection is
                 // opened and closed by Dapper.
-                int customers = await connection.ExecuteAsync(sql, new { Name = "Shoes", Price = 99, Quantity = 200 });
+                int add = await connection.ExecuteAsync(sql, new { Name = "Shoes", Price = 99, Quantity = 200 });
             }
             return RedirectToAction("Index", "Home");
         }

@@ -27,7 +27,7 @@ namespace DapperStart.Controllers
             {
                 // buffered loads all rows into memory before returning, so the connection can
                 // close inside the using block.
-                var customers = connection.Query<Inventory>(query, buffered: true).ToList<Inventory>();
+                var inventories = connection.Query<Inventory>(query, buffered: true).ToList<Inventory>();
             }
             return RedirectToAction("Index", "Home");
         }
@@ -40,7 +40,7 @@ namespace DapperStart.Controllers
             var array = new int[] { 1, 2, 3 };
             using (SqlConnection connection = new SqlConnection(myCS))
             {
-                var customers = connection.Query<Inventory>(query, new { Ids = array }, buffered: true).ToList<Inventory>();
+                var inventories = connection.Query<Inventory>(query, new { Ids = array }, buffered: true).ToList<Inventory>();
             }
             return RedirectToAction("Index", "Home");
         }
@@ -79,7 +79,7 @@ namespace DapperStart.Controllers
             using (SqlConnection connection = new SqlConnection(myCS))
 
             {
-                var customers = connection.Query<Inventory>(sql, buffered: true).ToList<Inventory>();
+                var inventories = connection.Query<Inventory>(sql, buffered: true).ToList<Inventory>();
             }
 
             return RedirectToAction("Index", "Home");
@@ -119,7 +119,7 @@ namespace DapperStart.Controllers
             {
                 // Returns null when the table is empty; otherwise only the first row is mapped,
                 // though the query fetches all.
-                var customers = connection.QueryFirstOrDefault<Inventory>(sql);
+                var inventory = connection.QueryFirstOrDefault<Inventory>(sql);
             }
 
             return RedirectToAction("Index", "Home");
